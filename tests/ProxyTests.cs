@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Tests
@@ -47,7 +48,7 @@ namespace Tests
             start.RedirectStandardError = true;
             using (Process process = Process.Start(start))
             {
-                System.Threading.Tasks.Task<string> errors = process.StandardError.ReadToEndAsync();
+                Task<string> errors = process.StandardError.ReadToEndAsync();
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 return (process.ExitCode, output, errors.Result);
@@ -89,7 +90,7 @@ namespace Tests
         public void TemplateThatDoesNotCompileFailsWithCompilerErrors()
         {
             File.AppendAllText(HostPath("ProxyDllTemplate.tpl"), "not C#");
-            (int exitCode, string output, string errors) = RunHost();
+            (int exitCode, _, string errors) = RunHost();
 
             Assert.NotEqual(0, exitCode);
             Assert.Contains("Failed to compile assembly from source!", errors);
@@ -101,7 +102,7 @@ namespace Tests
         {
             Assert.Equal(0, RunHost().ExitCode);
             File.Delete(HostPath("ProxyDllTemplate.tpl"));
-            (int exitCode, string output, string errors) = RunHost();
+            (int exitCode, string output, _) = RunHost();
 
             Assert.NotEqual(0, exitCode);
             Assert.Equal("", output);
