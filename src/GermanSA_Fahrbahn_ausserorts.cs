@@ -40,8 +40,9 @@ namespace Subassembly
             {
                 if (!File.Exists(templatePath))
                 {
-                    // If the proxy exists but the template is missing, the existing proxy is not
-                    // loaded either, so every method field and the proxy instance stay null.
+                    // If the proxy exists but the template is missing, there is nothing to rebuild
+                    // from, so the existing proxy is loaded as it is.
+                    InitializeMethods(proxyDllPath);
                     return;
                 }
 
@@ -86,8 +87,8 @@ namespace Subassembly
 
         private static void InitializeMethods(string dllFile)
         {
-            // Any load, lookup or construction failure is swallowed here, which leaves the fields
-            // that were not yet assigned as null.
+            // Any load, lookup or construction failure is rethrown with its cause, so that it is
+            // not seen later as a null reference in one of the forwarding calls.
             try
             {
                 Assembly proxyAssembly = Assembly.LoadFrom(dllFile);
@@ -99,8 +100,9 @@ namespace Subassembly
                 _GetOutputParametersMethod = proxyType.GetMethod("GetOutputParameters");
                 _subassemblyProxy = Activator.CreateInstance(proxyType);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                throw new ApplicationException("Failed to load the proxy assembly!", e);
             }
         }
 

@@ -98,14 +98,14 @@ namespace Tests
         }
 
         [Fact]
-        public void ProxyIsNotLoadedWhenTemplateIsGone()
+        public void ExistingProxyIsLoadedWhenTemplateIsGone()
         {
             Assert.Equal(0, RunHost().ExitCode);
             File.Delete(HostPath("ProxyDllTemplate.tpl"));
-            (int exitCode, string output, _) = RunHost();
+            (int exitCode, string output, string errors) = RunHost();
 
-            Assert.NotEqual(0, exitCode);
-            Assert.Equal("", output);
+            Assert.True(exitCode == 0, errors);
+            Assert.StartsWith("GetLogicalNames" + Filled, output);
         }
     }
 }
