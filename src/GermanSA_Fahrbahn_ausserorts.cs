@@ -18,12 +18,6 @@ namespace Subassembly
 
         static GermanSA_Fahrbahn_ausserorts()
         {
-            _subassemblyProxy = null;
-            _DrawMethod = null;
-            _GetLogicalNamesMethod = null;
-            _GetInputParametersMethod = null;
-            _GetOutputParametersMethod = null;
-
             // The proxy sits beside this assembly, but the template is looked up beside the host
             // executable, so the two can live in different folders.
             string assemblyDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
